@@ -1279,7 +1279,7 @@ namespace Firewall.Player
             // Dashes shorter than 1 m are refunded and cancelled. The cooldown is not started.
             if (actual < 1f)
             {
-                emberLight.Restore(Cost(b => b.blazeDash, 6f), false);
+                emberLight.Restore(emberLight.GetCost(Cost(b => b.blazeDash, 6f)), false);
                 return false;
             }
 

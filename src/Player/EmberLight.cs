@@ -4,16 +4,6 @@ using Firewall.Core;
 
 namespace Firewall.Player
 {
-    public enum LightState
-    {
-        Radiant,
-        Stable,
-        Fading,
-        Critical,
-        LastSpark,
-        Dead
-    }
-
     /// <summary>
     /// Главный ресурс игры — Луминисценция Ember.
     /// Хранит текущее значение, тратится на атаки и умения,

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Firewall.Enemies;
+using Firewall.RPG;
 using UnityEngine;
 
 namespace Firewall.Systems

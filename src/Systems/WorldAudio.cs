@@ -101,9 +101,9 @@ namespace Firewall.Systems
 
         private void OnBossPhase(BossController.Phase phase)
         {
-            // Phase1 is the starting phase and gets no sound of its own; later phases play
+            // Awakening is the starting phase and gets no sound of its own; later phases play
             // BossPhase.
-            if (Audio == null || phase == BossController.Phase.Phase1) return;
+            if (Audio == null || phase == BossController.Phase.Awakening) return;
             Audio.Play(SoundId.BossPhase);
         }
 

@@ -124,7 +124,7 @@ namespace Firewall.UI
 
         private void ToggleLanguage()
         {
-            Loc.Set(Loc.Current == Language.Ru ? Language.En : Language.Ru);
+            Loc.Set(Loc.Current == Language.Russian ? Language.English : Language.Russian);
         }
 
         private void RefreshLabels()
@@ -133,7 +133,7 @@ namespace Firewall.UI
             SetPercent(musicValue, GameSettings.MusicVolume);
             SetPercent(sfxValue, GameSettings.SfxVolume);
             if (languageValue != null)
-                languageValue.text = Loc.Current == Language.Ru
+                languageValue.text = Loc.Current == Language.Russian
                     ? "<color=#FFD98A>Русский</color>   <alpha=#55>English"
                     : "<alpha=#55>Русский   <alpha=#FF><color=#FFD98A>English</color>";
         }
