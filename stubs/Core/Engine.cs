@@ -98,6 +98,7 @@ namespace UnityEngine
             QuitRequested = false;
             accumulator = 0;
             Time.Reset();
+            Random.InitState(0);
             SceneManager.ClearHandlers();
             Keyboard.Reset();
             EventSystem.current = null;

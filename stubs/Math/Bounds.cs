@@ -31,7 +31,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         private float rx, ry, rw, rh;
 
@@ -56,10 +56,9 @@ namespace UnityEngine
         public float xMax { get => rx + rw; set => rw = value - rx; }
         public float yMax { get => ry + rh; set => rh = value - ry; }
 
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
-        public bool Equals(Rect o) => rx == o.rx && ry == o.ry && rw == o.rw && rh == o.rh;
-        public override bool Equals(object o) => o is Rect r && Equals(r);
+        public static bool operator ==(Rect a, Rect b) => a.rx == b.rx && a.ry == b.ry && a.rw == b.rw && a.rh == b.rh;
+        public static bool operator !=(Rect a, Rect b) => !(a == b);
+        public override bool Equals(object o) => o is Rect r && this == r;
         public override int GetHashCode() => HashCode.Combine(rx, ry, rw, rh);
     }
 }

@@ -10,15 +10,14 @@ namespace UnityEngine
 
         public static implicit operator int(LayerMask mask) => mask.value;
 
-        /// <summary>Default 0, UI 5, Player 8, Enemy 9, Pickup 10, Obstacle 11; -1 for any other name.</summary>
+        /// <summary>Default 0, UI 5, Player 8, Enemy 9, Environment 10; -1 for any other name.</summary>
         public static int NameToLayer(string name) => name switch
         {
             "Default" => 0,
             "UI" => 5,
             "Player" => 8,
             "Enemy" => 9,
-            "Pickup" => 10,
-            "Obstacle" => 11,
+            "Environment" => 10,
             _ => -1,
         };
     }

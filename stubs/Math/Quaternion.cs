@@ -164,7 +164,5 @@ namespace UnityEngine
             float d = (float)(rad * 180.0 / Math.PI % 360.0);
             return d < 0f ? (d + 360f) % 360f : d;
         }
-
-        public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
     }
 }

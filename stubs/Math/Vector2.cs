@@ -33,7 +33,5 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 v, float d) => new Vector2(v.x * d, v.y * d);
         public static Vector2 operator -(Vector2 v) => new Vector2(-v.x, -v.y);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
     }
 }
 
@@ -53,16 +52,12 @@ namespace UnityEngine.InputSystem
 
         private Keyboard()
         {
-            for (int i = 0; i < keys.Length; i++) keys[i] = new KeyControl { keyCode = (Key)i };
+            for (int i = 0; i < keys.Length; i++) keys[i] = new KeyControl();
         }
 
         public static Keyboard current { get; private set; } = new Keyboard();
 
         public KeyControl this[Key key] => keys[(int)key];
-        public KeyControl wKey => this[Key.W];
-        public KeyControl aKey => this[Key.A];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl dKey => this[Key.D];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
@@ -136,10 +131,10 @@ namespace UnityEngine.InputSystem
     {
         internal static readonly List<InputAction> Enabled = new List<InputAction>();
         private readonly Key[] keys;
+        private readonly InputActionType type;
 
         public struct CallbackContext
         {
-            public InputAction action { get; internal set; }
         }
 
         /// <summary>Stand-in: a Value action reads keys as Vector2 in groups of up, down, left, right; a Button
@@ -152,16 +147,13 @@ namespace UnityEngine.InputSystem
 
         public event Action<CallbackContext> performed;
 
-        public InputActionType type { get; }
-        public bool enabled => Enabled.Contains(this);
-
         /// <summary>Stand-in factory: the Vector2 move action on WASD and the arrows.</summary>
         public static InputAction Move() => new InputAction(InputActionType.Value,
             Key.W, Key.S, Key.A, Key.D, Key.UpArrow, Key.DownArrow, Key.LeftArrow, Key.RightArrow);
 
         public void Enable()
         {
-            if (!enabled) Enabled.Add(this);
+            if (!Enabled.Contains(this)) Enabled.Add(this);
         }
 
         public void Disable() => Enabled.Remove(this);
@@ -176,7 +168,7 @@ namespace UnityEngine.InputSystem
         internal void RaiseIfPressed()
         {
             if (type == InputActionType.Button && Down(k => k.wasPressedThisFrame))
-                performed?.Invoke(new CallbackContext { action = this });
+                performed?.Invoke(default);
         }
 
         private bool Dir(int d)
