@@ -76,7 +76,7 @@ namespace Firewall.Core
         private void Update()
         {
             bool back = (Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame) ||
-                        (Gamepad.current != null && Gamepad.current.buttonEast.wasPressedThisFrame);
+                        (Gamepad.current != null && Gamepad.current.startButton.wasPressedThisFrame);
             if (back)
             {
                 if (CurrentState == GameState.Playing) SetState(GameState.Paused);
