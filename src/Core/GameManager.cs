@@ -68,8 +68,9 @@ namespace Firewall.Core
 
         private void HandleEnemyDied(EnemyController enemy, Vector3 _)
         {
-            // A chest (tier 0 or lower) is no kill.
-            if (enemy != null && enemy.Data != null && enemy.Data.tier <= 0) return;
+            // A chest (tier 0 or lower) is no kill; after the run ends, burning ground no longer
+            // credits kills, so the shards shown match the deposit.
+            if (!IsPlaying || (enemy != null && enemy.Data != null && enemy.Data.tier <= 0)) return;
             Stats.AddKill();
         }
 
