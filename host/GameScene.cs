@@ -447,7 +447,7 @@ namespace Firewall.Host
             Set(screens, "pauseRestartButton", Button("pauseRestartButton", buttons.transform, "pause.restart"));
             Set(screens, "pauseSettingsButton", Button("pauseSettingsButton", buttons.transform, "pause.settings"));
             Set(screens, "pauseMenuButton", Button("pauseMenuButton", buttons.transform, "pause.menu"));
-            Set(screens, "settings", Settings(ctx.Canvas));
+            Set(screens, "settings", MainMenuScene.Settings(ctx.Canvas));
 
             GameObject over = Ui("gameOverPanel", t);
             Set(screens, "gameOverPanel", over);
@@ -463,38 +463,6 @@ namespace Firewall.Host
             Set(screens, "victoryStats", Text("victoryStats", win.transform));
             Set(screens, "continueButton", Button("continueButton", win.transform, "win.menu"));
             Set(screens, "victoryRestartButton", Button("victoryRestartButton", win.transform, "win.again"));
-        }
-
-        /// <summary>The settings of the pause menu, named as in the main menu.</summary>
-        private static SettingsPanel Settings(Transform canvas)
-        {
-            var panel = Add<SettingsPanel>(Ui("SettingsPanel", canvas));
-            Transform root = Ui("settingsRoot", panel.transform).transform;
-            Set(panel, "root", root.gameObject);
-            Text("settingsTitle", root, "", "settings.title");
-            string[] tabs = { "Sound", "Language", "Controls" };
-            var pages = new GameObject[3];
-            var buttons = new Button[3];
-            for (int i = 0; i < 3; i++)
-            {
-                buttons[i] = Button("tabButtons." + tabs[i], root, "settings.tab." + tabs[i].ToLowerInvariant());
-                pages[i] = Ui("tabPages." + tabs[i], root);
-            }
-            Set(panel, "tabButtons", buttons);
-            Set(panel, "tabPages", pages);
-            foreach (string v in new[] { "master", "music", "sfx" })
-            {
-                Text(v + "Caption", pages[0].transform, "", "settings." + v);
-                Set(panel, v + "Slider", Slider(v + "Slider", pages[0].transform));
-                Set(panel, v + "Value", Text(v + "Value", pages[0].transform));
-            }
-            Text("languageCaption", pages[1].transform, "", "settings.language");
-            Button language = Button("languageButton", pages[1].transform);
-            Set(panel, "languageButton", language);
-            Set(panel, "languageValue", Text("languageValue", language.transform));
-            Text("controlsText", pages[2].transform, "", "settings.controlsText");
-            Set(panel, "backButton", Button("backButton", root, "settings.back"));
-            return panel;
         }
 
         private static float[] R(float common, float rare, float epic, float legendary) =>

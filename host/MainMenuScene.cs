@@ -30,7 +30,8 @@ namespace Firewall.Host
             Set(menu, "lobby", Shop(canvas.transform));
         }
 
-        private static SettingsPanel Settings(Transform canvas)
+        /// <summary>The settings panel, shared by the menu and the pause menu.</summary>
+        internal static SettingsPanel Settings(Transform canvas)
         {
             var panel = Add<SettingsPanel>(Ui("SettingsPanel", canvas));
             Transform root = Ui("settingsRoot", panel.transform, false).transform;
