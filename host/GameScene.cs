@@ -114,9 +114,12 @@ namespace Firewall.Host
             Set(numbers, "experience", ctx.Experience);
 
             BuildEvents(ctx);
+            BuildWorld(ctx);
         }
 
         static partial void BuildEvents(GameSceneContext ctx);
+
+        static partial void BuildWorld(GameSceneContext ctx);
 
         private static InputActionReference Keys(params Key[] keys) =>
             InputActionReference.Create(new InputAction(InputActionType.Button, keys));
