@@ -50,7 +50,7 @@ namespace Firewall.Host
             var inferno = Asset<DifficultyData>("Inferno");
             inferno.nameKey = "diff.inferno";
             inferno.color = new Color(0.95f, 0.2f, 0.1f);
-            Harder(inferno, 2f, 1.6f, 1.2f, 1.5f, 0.8f, 0.7f, 0.12f, 2.5f);
+            Harder(inferno, 2f, 2.2f, 1.2f, 1.5f, 0.8f, 0.7f, 0.12f, 2.5f);
 
             return new[] { spark, flame, inferno };
         }

@@ -22,6 +22,7 @@ namespace Firewall.Host
             wave.chests.Add(new WaveData.ChestEvent { time = 450f, minRarity = Rarity.Epic });
             wave.darknessWaves.Add(270f);
             wave.darknessWaves.Add(600f);
+            wave.darknessDrainPerSecond = 0.5f;
 
             var events = Add<MapEvents>(Obj("MapEvents"));
             Set(events, "waveData", wave);
@@ -160,7 +161,7 @@ namespace Firewall.Host
             var data = Asset<EnemyData>("Devourer");
             data.enemyName = "Devourer";
             data.tier = 100;
-            data.maxHealth = 4000f;
+            data.maxHealth = 10000f;
             data.contactDamage = 0f;
             data.xpReward = 0;
             data.sparkDropChance = 0f;

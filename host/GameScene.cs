@@ -290,9 +290,9 @@ namespace Firewall.Host
         /// <summary>Segments from the start to the boss time: each opens with a swarm or a ring and brings a stronger kind.</summary>
         private static void Waves(GameSceneContext ctx)
         {
-            EnemyData ghost = Enemy(ctx, "Ghost", 1, 16f, 2.5f, 5f, 1);
-            EnemyData shade = Enemy(ctx, "Shade", 2, 40f, 3f, 9f, 2);
-            EnemyData wraith = Enemy(ctx, "Wraith", 3, 90f, 3.3f, 13f, 4);
+            EnemyData ghost = Enemy(ctx, "Ghost", 1, 16f, 2.5f, 2f, 1);
+            EnemyData shade = Enemy(ctx, "Shade", 2, 30f, 3f, 3f, 2);
+            EnemyData wraith = Enemy(ctx, "Wraith", 3, 70f, 3.3f, 5f, 4);
             ctx.Enemies = new[] { ghost, shade, wraith };
 
             var wave = Asset<WaveData>("WaveData");
