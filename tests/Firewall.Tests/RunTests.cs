@@ -110,7 +110,6 @@ namespace Firewall.Tests
             Fight(40f, () => Engine.Find("LightSource") != null);
             Transform source = Engine.Find("LightSource").transform;
             Transform ember = GameManager.Instance.Player;
-            light.Spend(30f);
             // Room for the whole 25: the light may be near full, and a restore counts only what fits.
             light.Spend(30f);
             foreach ((float d, string plus, string minus) in new[] { (source.position.x - ember.position.x, "right", "left"),
