@@ -33,8 +33,6 @@ namespace Firewall.Host
                 mesh = new Mesh { name = "Grass" },
                 materials = new[] { new Material { name = "Grass" } },
             });
-            // OnEnable built it at AddComponent, before its fields were set.
-            foliage.Build();
         }
     }
 }
