@@ -181,6 +181,7 @@ namespace Firewall.Host
             Set(enemy, "bodyRadius", 1.4f);
             var health = go.GetComponent<EnemyHealth>();
             Set(health, "externalDeath", true);
+            Set(health, "visual", visual.transform);
             Set(health, "flashRenderers", new Renderer[] { body });
             var anim = Add<EnemyAnimator>(go);
             Set(anim, "animator", Add<Animator>(visual));

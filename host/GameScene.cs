@@ -29,10 +29,12 @@ namespace Firewall.Host
         public Vector2 ArenaHalfSize;
         public EmberLight Light;
         public int EnemyLayer;
+        /// <summary>The Environment layer (the rock's), which Ember, enemies and light sources keep out of.</summary>
+        public LayerMask Obstacles;
         /// <summary>The pooled effect prefabs the abilities use (the boss may share them).</summary>
         public RingEffect Ring, Disc;
         public BeamEffect Beam;
-        public GameObject Burst, Hit;
+        public GameObject Burst, Hit, Collect, Puff, Flash;
     }
 
     /// <summary>The "Game" scene: Ember, the run's systems, waves, drops, upgrades and the HUD.</summary>
@@ -43,7 +45,11 @@ namespace Firewall.Host
 
         public static void Build()
         {
-            var ctx = new GameSceneContext { ArenaHalfSize = Arena, EnemyLayer = LayerMask.NameToLayer("Enemy") };
+            var ctx = new GameSceneContext
+            {
+                ArenaHalfSize = Arena, EnemyLayer = LayerMask.NameToLayer("Enemy"),
+                Obstacles = new LayerMask { value = 1 << LayerMask.NameToLayer("Environment") },
+            };
             Add<EventSystem>(Obj("EventSystem"));
             var balance = Asset<LightBalance>("LightBalance");
             Effects(ctx);
@@ -74,13 +80,14 @@ namespace Firewall.Host
             Waves(ctx);
             var drops = Add<DropManager>(systems);
             Set(drops, "balance", balance);
-            Set(drops, "sparkPrefab", Drop("Spark", PickupType.Spark));
-            Set(drops, "eliteSparkPrefab", Drop("EliteSpark", PickupType.EliteSpark));
-            Set(drops, "xpPrefab", Drop("XpCrystal", PickupType.XP));
+            Set(drops, "sparkPrefab", Drop(ctx, "Spark", PickupType.Spark));
+            Set(drops, "eliteSparkPrefab", Drop(ctx, "EliteSpark", PickupType.EliteSpark));
+            Set(drops, "xpPrefab", Drop(ctx, "XpCrystal", PickupType.XP));
             var sources = Add<LightSourceSpawner>(systems);
-            Set(sources, "lightSourcePrefab", Drop("LightSource", PickupType.LightSource));
+            Set(sources, "lightSourcePrefab", Drop(ctx, "LightSource", PickupType.LightSource));
             Set(sources, "balance", balance);
             Set(sources, "arenaHalfSize", Arena);
+            Set(sources, "blockingMask", ctx.Obstacles);
 
             GameObject progression = Obj("Progression");
             ctx.Experience = Add<ExperienceSystem>(progression);
@@ -140,6 +147,9 @@ namespace Firewall.Host
             ctx.Beam = Set(Add<BeamEffect>(beam), "beamRenderer", beam.GetComponent<MeshRenderer>());
             ctx.Burst = Particles("Burst", 0.6f);
             ctx.Hit = Particles("Hit", 0.35f);
+            ctx.Collect = Particles("Collect", 0.4f);
+            ctx.Puff = Particles("NoLightPuff", 0.6f);
+            ctx.Flash = Particles("RestoreFlash", 0.5f);
         }
 
         private static RingEffect Ring(string name)
@@ -180,6 +190,7 @@ namespace Firewall.Host
             Set(controller, "stats", stats);
             Set(controller, "visual", visual);
             Set(controller, "arenaHalfSize", Arena);
+            Set(controller, "obstacleMask", ctx.Obstacles);
             var selector = Set(Add<TargetSelector>(ember), "stats", stats);
             var abilities = Add<EmberAbilities>(ember);
             var combat = Add<EmberCombat>(ember);
@@ -221,6 +232,10 @@ namespace Firewall.Host
             Set(look, "combat", combat);
             Set(look, "health", health);
             Set(look, "flame", flame);
+            Set(look, "bodyRenderer", Glowing(body.gameObject, new Color(2f, 0.9f, 0.2f)));
+            Set(look, "coreRenderer", Glowing(Child("Core", body, new Vector3(0f, 0.15f, 0f)), new Color(3f, 2.6f, 1.8f)));
+            Set(look, "restoreFlashPrefab", ctx.Flash);
+            Set(look, "noLightPuffPrefab", ctx.Puff);
             var point = Add<Light>(Child("PointLight", t, new Vector3(0f, 1.2f, 0f)));
             point.type = LightType.Point;
             point.range = 8.4f;
@@ -237,6 +252,16 @@ namespace Firewall.Host
             return ember;
         }
 
+        /// <summary>A renderer whose blank material glows with the given emission, as the flame's shader reads it.</summary>
+        private static MeshRenderer Glowing(GameObject go, Color emission)
+        {
+            var material = new Material { name = go.name };
+            material.SetColor(Shader.PropertyToID("_EmissionColor"), emission);
+            MeshRenderer renderer = Add<MeshRenderer>(go);
+            renderer.sharedMaterial = material;
+            return renderer;
+        }
+
         private static Projectile Bolt(GameSceneContext ctx)
         {
             GameObject go = Prefab("FireBolt");
@@ -247,13 +272,15 @@ namespace Firewall.Host
             return bolt;
         }
 
-        private static Pickup Drop(string name, PickupType type)
+        private static Pickup Drop(GameSceneContext ctx, string name, PickupType type)
         {
             GameObject go = Prefab(name);
             Add<MeshRenderer>(Child("Visual", go.transform, new Vector3(0f, 0.4f, 0f)));
             var pickup = Add<Pickup>(go);
             Set(pickup, "type", type);
             Set(pickup, "visual", go.transform.GetChild(0));
+            Set(pickup, "collectEffectPrefab", ctx.Collect);
+            if (type != PickupType.XP) Set(pickup, "noLightPuff", ctx.Puff);
             return pickup;
         }
 
@@ -280,6 +307,7 @@ namespace Firewall.Host
             Set(Add<EnemyAnimator>(go), "animator", Add<Animator>(visual));
             Set(enemy, "data", data);
             Set(enemy, "visual", visual.transform);
+            Set(enemy, "obstacleMask", ctx.Obstacles);
             var hp = go.GetComponent<EnemyHealth>();
             Set(hp, "visual", visual.transform);
             Set(hp, "flashRenderers", new Renderer[] { renderer });
@@ -335,11 +363,33 @@ namespace Firewall.Host
             Set(hud, "waves", ctx.Waves);
             Set(hud, "catalog", catalog);
             Text("lightCaption", root, "", "hud.light");
-            Set(hud, "lightFill", Bar("lightFill", root));
+            Set(hud, "lightGhost", Bar("lightGhost", root));
+            Image lightFill = Bar("lightFill", root);
+            Set(hud, "lightFill", lightFill);
+            Set(hud, "lightShine", Image("lightShine", lightFill.transform).rectTransform);
+            Set(hud, "lightTip", Image("lightTip", lightFill.transform).rectTransform);
+            var lightColor = new Gradient();
+            lightColor.SetKeys(new[] { new GradientColorKey(new Color(0.9f, 0.15f, 0.05f), 0f), new GradientColorKey(new Color(1f, 0.85f, 0.3f), 1f) },
+                new[] { new GradientAlphaKey(1f, 0f) });
+            Set(hud, "lightColor", lightColor);
             Set(hud, "lightText", Text("lightText", root));
+            Image emblem = Image("flameEmblem", root);
+            Set(hud, "flameEmblem", emblem.rectTransform);
+            Set(hud, "flameEmblemImage", emblem);
             Text("xpCaption", root, "", "hud.xp");
-            Set(hud, "xpFill", Bar("xpFill", root));
-            Set(hud, "levelText", Text("levelText", root));
+            Image xpFill = Bar("xpFill", root);
+            Set(hud, "xpFill", xpFill);
+            Set(hud, "xpShine", Image("xpShine", xpFill.transform).rectTransform);
+            Set(hud, "xpTip", Image("xpTip", xpFill.transform).rectTransform);
+            Image badge = Image("levelBadge", root);
+            Set(hud, "levelBadge", badge.rectTransform);
+            Set(hud, "levelText", Text("levelText", badge.transform));
+            Image hurt = Image("hurtFlash", ctx.Canvas);
+            hurt.rectTransform.anchorMin = Vector2.zero;
+            hurt.rectTransform.anchorMax = new Vector2(1f, 1f);
+            hurt.rectTransform.sizeDelta = Vector2.zero;
+            hurt.color = new Color(0.8f, 0.05f, 0f, 0f);
+            Set(hud, "hurtFlash", hurt);
             Set(hud, "timerText", Text("timerText", root));
             Set(hud, "killsText", Text("killsText", root));
             Set(hud, "warningText", Text("warningText", root));
@@ -372,6 +422,9 @@ namespace Firewall.Host
                 roots[i] = Ui("abilitySlot" + n, root);
                 Set(Add<AbilitySlotUI>(roots[i]), "index", i);
                 Set(roots[i].GetComponent<AbilitySlotUI>(), "tooltip", tooltip);
+                Image glow = Image("abilityGlow" + n, roots[i].transform);
+                Add<CanvasGroup>(glow.gameObject);
+                Set(roots[i].GetComponent<AbilitySlotUI>(), "hoverGlow", glow.rectTransform);
                 if (i < 4)
                 {
                     icons[i] = Image("abilityIcon" + n, roots[i].transform);

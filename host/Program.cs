@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Firewall.Host
@@ -16,14 +17,17 @@ namespace Firewall.Host
     public static class Program
     {
         private static GameObject hovered;
+        private static int sceneLoadFrame = -1;
 
         public static void Boot()
         {
             Engine.Reset();
             SceneKit.ForgetBars();
             hovered = null;
+            sceneLoadFrame = -1;
             Engine.RegisterScene("MainMenu", MainMenuScene.Build);
             Engine.RegisterScene("Game", GameScene.Build);
+            SceneManager.sceneUnloaded += _ => sceneLoadFrame = Time.frameCount;
             Engine.RunStartupMethods(typeof(Loc).Assembly);
             Engine.LoadSceneNow("MainMenu");
             // A scene is first shown after its first frame, which runs Start, as in Unity.
@@ -86,6 +90,8 @@ namespace Firewall.Host
                     output.WriteLine("unknown command");
                     break;
             }
+            // A scene loaded by the command's last frame is shown after its own first frame.
+            if (sceneLoadFrame == Time.frameCount && !Engine.QuitRequested) Engine.Step();
             return !Engine.QuitRequested;
         }
 
@@ -165,6 +171,8 @@ namespace Firewall.Host
                     Console.Error.WriteLine(e);
                 }
             }
+            // The engine writes PlayerPrefs when the program ends.
+            PlayerPrefs.Save();
             return 0;
         }
     }

@@ -91,7 +91,7 @@ namespace Firewall.Systems
             }
 
             // Ожесточение: постоянный отбор светлячка
-            if (enraged && gm.PlayerLight != null)
+            if (enraged && !gm.RunFinishing && gm.PlayerLight != null)
                 gm.PlayerLight.Spend(waveData.enrageLightDrainPerSecond * dt);
 
             // После появления босса обычные сегменты не спавнятся

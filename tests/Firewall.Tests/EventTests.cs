@@ -126,14 +126,21 @@ namespace Firewall.Tests
             Assert.Matches(@"bossFill: fill 0\.[0-3]\d", Play.Screen());
         }
 
-        /// <summary>Calls the boss at once with little health and lets a shielded Ember fight it until the victory screen.</summary>
-        private static void WinRun()
+        /// <summary>
+        /// Calls the boss at once and, once its entrance is over, deals it a killing hit; waits for the victory
+        /// screen. `atDeath` runs when the boss dies. (The fight itself is the test above.)
+        /// </summary>
+        private static void WinRun(System.Action atDeath = null)
         {
             WaveData wave = Play.Find<WaveManager>().Data;
             wave.bossWarningTime = wave.bossSpawnTime = Now + 0.5f;
-            Play.Find<BossController>().Health.GetComponent<Firewall.Enemies.EnemyController>().Data.maxHealth = 20f;
+            var boss = Play.Find<BossController>();
             GameManager.Instance.PlayerHealth.GrantInvulnerability(100f);
-            Assert.True(Until(() => Play.Screen().Contains("continueButtonLabel"), 30f));
+            Assert.True(Until(() => boss.gameObject.activeSelf && !boss.Health.Invulnerable, 5f));
+            boss.Health.TakeDamage(boss.Health.CurrentHealth, GameManager.Instance.Player.gameObject);
+            Assert.True(GameManager.Instance.RunFinishing);
+            atDeath?.Invoke();
+            Assert.True(Until(() => Play.Screen().Contains("continueButtonLabel"), 10f));
         }
 
         [Fact]
@@ -149,12 +156,22 @@ namespace Firewall.Tests
             int shards = MetaProgress.Currency;
             Assert.True(shards > 0);
 
-            Play.Do("click victoryRestartButton", "wait 0.5");
+            Play.Do("click victoryRestartButton");
             Assert.Equal("Game", Engine.ActiveScene);
             Assert.Contains("timerText: 00:00", Play.Screen());
-            WinRun();
+            // Enraged with the boss, and little light left when it dies: the drain stops, the run is won.
+            WaveData wave = Play.Find<WaveManager>().Data;
+            wave.enrageTime = Now + 1.5f;
+            wave.enrageLightDrainPerSecond = 0.5f;
+            WinRun(() =>
+            {
+                wave.enrageLightDrainPerSecond = 5f;
+                GameManager.Instance.PlayerLight.Spend(GameManager.Instance.PlayerLight.Current - 1f);
+            });
+            Assert.DoesNotContain("gameOverTitle", Play.Screen());
             Play.Do("click continueButton");
             Assert.Equal("MainMenu", Engine.ActiveScene);
+            Assert.Contains($"currencyText: Shadow shards: {MetaProgress.Currency}", Play.Screen());
             Play.Do("click startButton", "click difficultyButton");
             Assert.Contains("Flame</color>", Play.Screen());
         }

@@ -63,6 +63,15 @@ namespace Firewall.Tests
             Assert.Contains("musicValue: 25%", s);
             Play.Do("press escape");
             Assert.DoesNotContain("settingsTitle", Play.Screen());
+
+            // A volume moved and the program quit before Back keeps its value.
+            string script = Path.GetTempFileName();
+            File.WriteAllText(script, "click settingsButton\nslide musicSlider 0.75\nquit\n");
+            Program.Main(new[] { script });
+            File.Delete(script);
+            Play.Boot(keepPrefs: true);
+            Play.Do("click settingsButton");
+            Assert.Contains("musicValue: 75%", Play.Screen());
         }
 
         [Fact]
@@ -128,6 +137,7 @@ namespace Firewall.Tests
 
             Play.Do("click difficultyButton", "click startButton");
             Assert.Equal("Game", Engine.ActiveScene);
+            Assert.Contains("levelText: 1", Play.Screen());
             Assert.Equal(1, Play.Find<GameManager>().DifficultyIndex);
             Assert.Equal(1, DifficultyManager.SelectedIndex);
         }

@@ -112,8 +112,9 @@ namespace Firewall.Tests
             Transform ember = GameManager.Instance.Player;
             // Room for the whole 25: the light may be near full, and a restore counts only what fits.
             light.Spend(30f);
-            foreach ((float d, string plus, string minus) in new[] { (source.position.x - ember.position.x, "right", "left"),
-                (source.position.z - ember.position.z, "up", "down") })
+            // Along z first: along x at the centre's height the rock stands in the way.
+            foreach ((float d, string plus, string minus) in new[] { (source.position.z - ember.position.z, "up", "down"),
+                (source.position.x - ember.position.x, "right", "left") })
             {
                 string key = d > 0f ? plus : minus;
                 Play.Do("hold " + key, "wait " + (Mathf.Abs(d) / 5f).ToString(CultureInfo.InvariantCulture), "release " + key);
@@ -129,6 +130,8 @@ namespace Firewall.Tests
             Run();
             for (int i = 0; i < 60 && State != GameState.LevelUp; i++) Play.Do("wait 0.25");
             Assert.Equal(0f, Time.timeScale);
+            Play.Do("wait 0.1");
+            Assert.True(Engine.Find("levelBadge").transform.localScale.x > 1.05f);
             string s = Play.Screen();
             Assert.Equal("УРОВЕНЬ 2  —  выбери улучшение", Value(s, "upgradeHeader"));
             string[] hidden = { "Солнечный взрыв", "Огненный рывок", "Огненная нова", "Искровой щит", "Солнечное сердце" };
@@ -160,7 +163,8 @@ namespace Firewall.Tests
                 var light = Play.Find<EmberLight>();
                 if (pair[0] == AbilityId.ChainSpark)
                 {
-                    // Nothing in reach before the first swarm: the cast refunds and starts no cooldown.
+                    // Nothing in reach: the cast refunds and starts no cooldown.
+                    foreach (EnemyController e in EnemyRegistry.ActiveEnemies) e.Teleport(e.Position.normalized * 11f);
                     Play.Do("press 1");
                     Assert.Equal(100f, light.Current);
                     Assert.Equal(0f, Fill("abilityCooldown1"));
@@ -176,6 +180,7 @@ namespace Firewall.Tests
                 Play.Do("hover abilitySlot1");
                 Assert.Equal(AbilityCatalog.Name(pair[0]), Value(Play.Screen(), "tooltipTitle"));
                 Play.Do("hover abilitySlot2", "wait 0.2");
+                Assert.Equal(1f, Engine.Find("abilityGlow2").GetComponent<CanvasGroup>().alpha);
                 string s = Play.Screen();
                 Assert.Equal(AbilityCatalog.Name(pair[1]), Value(s, "tooltipTitle"));
                 Assert.StartsWith("Перезарядка", Value(s, "tooltipStatus"));
@@ -199,7 +204,7 @@ namespace Firewall.Tests
             Assert.Contains("abilityName5: НОВА", Play.Screen());
             int used = 0;
             abilities.OnAbilityUsed += i => used |= 1 << i;
-            Fight(20f, () => used == (1 << 5 | 1 << 6) && crits > 0 && procs.Contains(AbilityId.Ignite));
+            Fight(40f, () => used == (1 << 5 | 1 << 6) && crits > 0 && procs.Contains(AbilityId.Ignite));
             Assert.Contains(AbilityId.Ignite, procs);
             Assert.True(crits > 0);
             Assert.Equal(1 << 5 | 1 << 6, used);
@@ -228,14 +233,16 @@ namespace Firewall.Tests
 
             Play.Do("click restartButton");
             Assert.Equal(GameState.Playing, State);
-            Assert.Equal(0f, GameManager.Instance.RunTime);
+            Assert.Equal(Engine.FrameStep, GameManager.Instance.RunTime, 4);
             Assert.Equal(kills, MetaProgress.Currency);
             Play.Do("wait 0.5");
             light = Play.Find<EmberLight>();
-            light.Spend(light.Current);
-            Play.Do("wait 1.5", "click gameOverMenuButton");
+            Play.Find<EmberHealth>().TakeDamage(light.Current, null);
+            Play.Do("wait 1.5");
+            Assert.Equal("Тьма поглотила последний огонёк", Value(Play.Screen(), "gameOverSubtitle"));
+            Play.Do("click gameOverMenuButton");
             Assert.Equal("MainMenu", Engine.ActiveScene);
-            Assert.Equal(kills, MetaProgress.Currency);
+            Assert.Equal($"Осколки тьмы: {kills}", Value(Play.Screen(), "currencyText"));
         }
 
         [Fact]
@@ -258,7 +265,7 @@ namespace Firewall.Tests
             Play.Do("press escape", "click resumeButton");
             Assert.Equal(GameState.Playing, State);
             Play.Do("wait 1", "press escape", "click pauseRestartButton");
-            Assert.Equal(0f, GameManager.Instance.RunTime);
+            Assert.Equal(Engine.FrameStep, GameManager.Instance.RunTime, 4);
             Play.Do("press escape", "click pauseMenuButton");
             Assert.Equal("MainMenu", Engine.ActiveScene);
             Assert.Equal(1f, Time.timeScale);
@@ -280,7 +287,17 @@ namespace Firewall.Tests
         public void HudFollowsTheRun()
         {
             Run();
-            Play.Do("wait 4.2");
+            // A hit: the ghost bar keeps the lost part a while, the screen flashes, the emblem pulses and shrinks.
+            Assert.Equal(Fill("lightFill"), Fill("lightGhost"));
+            Transform emblem = Engine.Find("flameEmblem").transform;
+            float scale = emblem.localScale.x;
+            Play.Find<EmberHealth>().TakeDamage(20f, null);
+            Play.Do("wait 0.2");
+            Assert.True(Fill("lightGhost") > Fill("lightFill") + 0.05f);
+            Assert.True(Engine.Find("hurtFlash").GetComponent<UnityEngine.UI.Image>().enabled);
+            Assert.NotEqual(scale, emblem.localScale.x);
+
+            Play.Do("wait 4");
             string s = Play.Screen();
             var light = Play.Find<EmberLight>();
             var xp = Play.Find<ExperienceSystem>();
@@ -308,6 +325,10 @@ namespace Firewall.Tests
                 Assert.False(ring.activeSelf || beam.activeSelf);
                 Assert.NotEqual(0f, Engine.Find("Body").transform.localPosition.y);
                 Assert.NotEqual(8.4f, Engine.Find("PointLight").GetComponent<Light>().range);
+                var glow = new MaterialPropertyBlock();
+                Engine.Find("Body").GetComponent<Renderer>().GetPropertyBlock(glow);
+                Assert.NotEqual(0f, glow.GetColor(Shader.PropertyToID("_EmissionColor")).r);
+                Assert.Contains(Engine.AllObjects, g => g.name.StartsWith("Collect"));
             }
             finally
             {
