@@ -55,13 +55,7 @@ namespace Firewall.Host
         /// <summary>The chest is an enemy that stands still and hits nothing; its death opens the roulette.</summary>
         private static EnemyData Chest(GameSceneContext ctx)
         {
-            var data = Asset<EnemyData>("Chest");
-            data.enemyName = "Chest";
-            data.tier = 0;
-            data.maxHealth = 100f;
-            data.moveSpeed = 0f;
-            data.contactDamage = 0f;
-            data.xpReward = 0;
+            EnemyData data = Data(ctx, "Chest", 0, 100f, 0f, 0f, 0);
             data.sparkDropChance = 0f;
 
             GameObject go = Prefab("Chest");
@@ -158,12 +152,7 @@ namespace Firewall.Host
         /// <summary>The Devourer: inactive until the wave manager calls it; it moves and dies by its own controller.</summary>
         private static BossController Boss(GameSceneContext ctx)
         {
-            var data = Asset<EnemyData>("Devourer");
-            data.enemyName = "Devourer";
-            data.tier = 100;
-            data.maxHealth = 10000f;
-            data.contactDamage = 0f;
-            data.xpReward = 0;
+            EnemyData data = Data(ctx, "Devourer", 100, 10000f, 2.6f, 0f, 0);
             data.sparkDropChance = 0f;
 
             GameObject go = Obj("Boss", null, false);

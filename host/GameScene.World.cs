@@ -14,7 +14,7 @@ namespace Firewall.Host
 
             // A rock 3 m square, too tall to step onto (Elevation's stepUp is 1.2 m), away from the centre and
             // the braziers' diagonals; its footprint circle touches its sides.
-            var rock = new Vector4(-0.4f * h, 0f, 1.5f, 0f);
+            var rock = new Vector4(-0.4f * h, 0f, 1.5f);
             GameObject stone = Obj("Rock");
             stone.layer = environment;
             stone.transform.position = new Vector3(rock.x, 1.5f, rock.y);

@@ -284,7 +284,8 @@ namespace Firewall.Host
             return pickup;
         }
 
-        private static EnemyData Enemy(GameSceneContext ctx, string name, int tier, float health, float speed,
+        /// <summary>The data asset of an enemy kind (the chest and the boss are kinds too).</summary>
+        private static EnemyData Data(GameSceneContext ctx, string name, int tier, float health, float speed,
             float damage, int xp)
         {
             var data = Asset<EnemyData>(name);
@@ -295,7 +296,13 @@ namespace Firewall.Host
             data.contactDamage = damage;
             data.xpReward = xp;
             data.deathEffectPrefab = ctx.Burst;
+            return data;
+        }
 
+        private static EnemyData Enemy(GameSceneContext ctx, string name, int tier, float health, float speed,
+            float damage, int xp)
+        {
+            EnemyData data = Data(ctx, name, tier, health, speed, damage, xp);
             GameObject go = Prefab(name);
             go.layer = ctx.EnemyLayer;
             var enemy = Add<EnemyController>(go);

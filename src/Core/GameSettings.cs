@@ -15,7 +15,7 @@ namespace Firewall.Core
             get => PlayerPrefs.GetFloat(MasterKey, 1f);
             set
             {
-                PlayerPrefs.SetFloat(MasterKey, Mathf.Clamp01(value));
+                PlayerPrefs.SetFloat(MasterKey, value);
                 ApplyMaster();
             }
         }
@@ -23,13 +23,13 @@ namespace Firewall.Core
         public static float MusicVolume
         {
             get => PlayerPrefs.GetFloat(MusicKey, 1f);
-            set => PlayerPrefs.SetFloat(MusicKey, Mathf.Clamp01(value));
+            set => PlayerPrefs.SetFloat(MusicKey, value);
         }
 
         public static float SfxVolume
         {
             get => PlayerPrefs.GetFloat(SfxKey, 1f);
-            set => PlayerPrefs.SetFloat(SfxKey, Mathf.Clamp01(value));
+            set => PlayerPrefs.SetFloat(SfxKey, value);
         }
 
         public static void Save() => PlayerPrefs.Save();

@@ -73,11 +73,6 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.done = true;
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in Engine.routines) if (ReferenceEquals(c.owner, this)) c.done = true;
@@ -127,11 +122,10 @@ namespace UnityEngine
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        private readonly float waitTime;
         private double until = -1;
 
         public WaitForSecondsRealtime(float time) => waitTime = time;
-
-        public float waitTime { get; set; }
 
         public override bool keepWaiting
         {

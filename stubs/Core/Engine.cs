@@ -132,7 +132,7 @@ namespace UnityEngine
                 return;
             }
             foreach (GameObject g in objects.ToArray()) if (g.transform.parent is null) DestroyNow(g);
-            if (ActiveScene != null) SceneManager.RaiseUnloaded(new Scene(ActiveScene));
+            if (ActiveScene != null) SceneManager.RaiseUnloaded(default);
             ActiveScene = name;
             building = true;
             try

@@ -53,24 +53,15 @@ namespace UnityEngine
             if (obj) Engine.destroyQueue.Add(obj);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         /// <summary>
-        /// Clones a GameObject (or a component's GameObject, returning the matching component) with its children:
-        /// serialized fields are copied and references into the cloned hierarchy point at the clones.
+        /// Clones a GameObject (the game clones no other kind) with its children: serialized fields are copied and
+        /// references into the cloned hierarchy point at the clones.
         /// </summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>();
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source is null)
-            {
-                var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, map);
-                copy.name = original.name + "(Clone)";
-                return (T)copy;
-            }
+            GameObject source = original as GameObject;
             GameObject root = CloneTree(source, map);
             root.active = source.prefab || source.active;
             root.name = source.name + "(Clone)";

@@ -19,26 +19,17 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue = 0f) =>
             values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
 
-        public static string GetString(string key, string defaultValue = "") =>
-            values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-
         public static void SetInt(string key, int value) => values[key] = value;
 
         public static void SetFloat(string key, float value) => values[key] = value;
 
-        public static void SetString(string key, string value) => values[key] = value;
-
         public static bool HasKey(string key) => values.ContainsKey(key);
-
-        public static void DeleteKey(string key) => values.Remove(key);
-
-        public static void DeleteAll() => values.Clear();
 
         public static void Save()
         {
             file ??= Where();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
-            File.WriteAllLines(file, values.Select(p => (p.Value is int ? "i" : p.Value is float ? "f" : "s") + "\t"
+            File.WriteAllLines(file, values.Select(p => (p.Value is int ? "i" : "f") + "\t"
                 + Uri.EscapeDataString(p.Key) + "\t" + Uri.EscapeDataString(Convert.ToString(p.Value, CultureInfo.InvariantCulture))));
         }
 
@@ -53,7 +44,7 @@ namespace UnityEngine
                 if (p.Length != 3) continue;
                 string v = Uri.UnescapeDataString(p[2]);
                 values[Uri.UnescapeDataString(p[1])] = p[0] == "i" ? int.Parse(v, CultureInfo.InvariantCulture)
-                    : p[0] == "f" ? float.Parse(v, CultureInfo.InvariantCulture) : (object)v;
+                    : (object)float.Parse(v, CultureInfo.InvariantCulture);
             }
         }
 

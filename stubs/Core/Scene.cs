@@ -5,9 +5,6 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        internal Scene(string name) => this.name = name;
-
-        public string name { get; }
     }
 
     public static class SceneManager
@@ -16,8 +13,6 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>Loads at the end of the current frame.</summary>
         public static void LoadScene(string sceneName) => Engine.LoadScene(sceneName);
-
-        public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
 
         internal static void RaiseUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
 

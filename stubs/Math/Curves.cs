@@ -87,8 +87,8 @@ namespace UnityEngine
     [Serializable]
     public class Gradient
     {
-        public GradientColorKey[] colorKeys = new GradientColorKey[0];
-        public GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
+        private GradientColorKey[] colorKeys = new GradientColorKey[0];
+        private GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
 
         public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas)
         {

@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         private static System.Random rng = new System.Random(0);
 
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        internal static void InitState(int seed) => rng = new System.Random(seed);
 
         public static float value => (float)rng.NextDouble();
 

@@ -1,13 +1,10 @@
-// Stand-in for the Unity engine: audio components that keep their values and record what plays; no sound. Not the engine.
+// Stand-in for the Unity engine: audio components that keep their values and play a clip for its length; no sound. Not the engine.
 namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
         /// <summary>Stand-in: seconds a non-looping source stays playing (a blank clip has no data).</summary>
         public float length = 1f;
-
-        /// <summary>Stand-in: how many times a source played this clip.</summary>
-        public int plays;
     }
 
     public sealed class AudioSource : Behaviour
@@ -25,18 +22,12 @@ namespace UnityEngine
         private AudioClip playing;
         private float started;
 
-        /// <summary>Stand-in: the clip of the last Play on any source.</summary>
-        public static AudioClip lastPlayed { get; private set; }
-
         public bool isPlaying => playing != null && (loop || Time.unscaledTime - started < playing.length);
 
         public void Play()
         {
             playing = clip;
             started = Time.unscaledTime;
-            if (clip == null) return;
-            clip.plays++;
-            lastPlayed = clip;
         }
 
         public void Stop() => playing = null;

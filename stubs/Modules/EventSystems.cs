@@ -24,11 +24,7 @@ namespace UnityEngine.EventSystems
         void OnSelect(BaseEventData eventData);
     }
 
-    public abstract class AbstractEventData
-    {
-    }
-
-    public class BaseEventData : AbstractEventData
+    public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem)
         {
@@ -46,7 +42,7 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current { get; set; }
 
-        public GameObject currentSelectedGameObject { get; private set; }
+        private GameObject currentSelectedGameObject;
 
         /// <summary>Selects the object and calls ISelectHandler.OnSelect on its components.</summary>
         public void SetSelectedGameObject(GameObject selected)

@@ -7,12 +7,7 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public abstract class UnityEventBase
-    {
-        public abstract void RemoveAllListeners();
-    }
-
-    public class UnityEvent : UnityEventBase
+    public class UnityEvent
     {
         private readonly List<UnityAction> calls = new List<UnityAction>();
 
@@ -20,23 +15,17 @@ namespace UnityEngine.Events
 
         public void RemoveListener(UnityAction call) => calls.Remove(call);
 
-        public override void RemoveAllListeners() => calls.Clear();
-
         public void Invoke()
         {
             foreach (UnityAction call in calls.ToArray()) call();
         }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
+    public class UnityEvent<T0>
     {
         private readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-
-        public override void RemoveAllListeners() => calls.Clear();
 
         public void Invoke(T0 arg0)
         {

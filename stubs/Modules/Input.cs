@@ -5,19 +5,10 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public abstract class InputControl
+    public class ButtonControl
     {
-    }
-
-    public class AxisControl : InputControl
-    {
-    }
-
-    public class ButtonControl : AxisControl
-    {
-        public bool isPressed { get; internal set; }
+        internal bool isPressed { get; set; }
         public bool wasPressedThisFrame { get; internal set; }
-        public bool wasReleasedThisFrame { get; internal set; }
     }
 
     public class KeyControl : ButtonControl
@@ -34,18 +25,14 @@ namespace UnityEngine.InputSystem
         Escape, Enter, LeftAlt, RightAlt
     }
 
-    public abstract class InputDevice
-    {
-    }
-
-    public class Gamepad : InputDevice
+    public class Gamepad
     {
         public static Gamepad current => null;
         public ButtonControl buttonEast { get; } = new ButtonControl();
         public ButtonControl startButton { get; } = new ButtonControl();
     }
 
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         private static readonly List<(Key key, bool down)> pending = new List<(Key, bool)>();
         private readonly KeyControl[] keys = new KeyControl[Enum.GetValues(typeof(Key)).Length];
@@ -57,7 +44,7 @@ namespace UnityEngine.InputSystem
 
         public static Keyboard current { get; private set; } = new Keyboard();
 
-        public KeyControl this[Key key] => keys[(int)key];
+        internal KeyControl this[Key key] => keys[(int)key];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
@@ -96,14 +83,13 @@ namespace UnityEngine.InputSystem
         /// </summary>
         internal static void BeginFrame()
         {
-            foreach (KeyControl k in current.keys) k.wasPressedThisFrame = k.wasReleasedThisFrame = false;
+            foreach (KeyControl k in current.keys) k.wasPressedThisFrame = false;
             var changed = new HashSet<Key>();
             int n = 0;
             for (; n < pending.Count && changed.Add(pending[n].key); n++)
             {
                 KeyControl k = current[pending[n].key];
                 k.wasPressedThisFrame = pending[n].down && !k.isPressed;
-                k.wasReleasedThisFrame = !pending[n].down && k.isPressed;
                 k.isPressed = pending[n].down;
             }
             pending.RemoveRange(0, n);
@@ -155,8 +141,6 @@ namespace UnityEngine.InputSystem
         {
             if (!Enabled.Contains(this)) Enabled.Add(this);
         }
-
-        public void Disable() => Enabled.Remove(this);
 
         public TValue ReadValue<TValue>() where TValue : struct
         {

@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         internal static readonly List<Collider> All = new List<Collider>();
         public bool enabled = true;
-        public bool isTrigger;
 
         public Collider() => All.Add(this);
 
@@ -41,12 +40,12 @@ namespace UnityEngine
 
         internal virtual void Shape(out Vector3 center, out Vector3 half) => center = half = Vector3.zero;
 
-        /// <summary>Live, enabled colliders of active objects on the mask's layers (triggers unless ignored).</summary>
+        /// <summary>Live, enabled colliders of active objects on the mask's layers (the scenes hold no triggers).</summary>
         internal static List<Collider> Live(int mask, QueryTriggerInteraction triggers)
         {
             All.RemoveAll(c => c == null);
             return All.FindAll(c => c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy
-                && (mask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+                && (mask & (1 << c.gameObject.layer)) != 0);
         }
     }
 
@@ -71,20 +70,6 @@ namespace UnityEngine
         {
             c = center;
             half = size * 0.5f;
-        }
-    }
-
-    /// <summary>Stand-in: the capsule stands along its local Y axis.</summary>
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-        public float height = 2f;
-
-        internal override void Shape(out Vector3 c, out Vector3 half)
-        {
-            c = center;
-            half = new Vector3(radius, Mathf.Max(radius, height * 0.5f), radius);
         }
     }
 
@@ -121,7 +106,7 @@ namespace UnityEngine
     {
         private readonly ContactPoint[] contacts;
 
-        public Collision(GameObject gameObject, params ContactPoint[] contacts)
+        internal Collision(GameObject gameObject, params ContactPoint[] contacts)
         {
             this.gameObject = gameObject;
             this.contacts = contacts;

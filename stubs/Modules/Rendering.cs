@@ -21,7 +21,7 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
+        private const float fieldOfView = 60f;
 
         /// <summary>First enabled camera on an active live object tagged "MainCamera" or named "Main Camera".</summary>
         public static Camera main
@@ -140,7 +140,6 @@ namespace UnityEngine
 
     public struct RenderParams
     {
-        public Material material;
         public Bounds worldBounds;
         public ShadowCastingMode shadowCastingMode;
         public bool receiveShadows;
@@ -149,7 +148,6 @@ namespace UnityEngine
         public RenderParams(Material mat)
         {
             this = default;
-            material = mat;
         }
     }
 
@@ -207,12 +205,14 @@ namespace UnityEngine
         }
 
         public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying { get; private set; }
 
-        public void Play(bool withChildren = true) => isPlaying = true;
+        public void Play(bool withChildren = true)
+        {
+        }
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-            => isPlaying = false;
+        {
+        }
 
         public void Clear(bool withChildren = true)
         {

@@ -9,18 +9,13 @@ namespace TMPro
 {
     public struct VertexGradient
     {
-        public Color topLeft, topRight, bottomLeft, bottomRight;
-
+        /// <summary>Stand-in: nothing is drawn, so the corner colours are not kept.</summary>
         public VertexGradient(Color topLeft, Color topRight, Color bottomLeft, Color bottomRight)
         {
-            this.topLeft = topLeft;
-            this.topRight = topRight;
-            this.bottomLeft = bottomLeft;
-            this.bottomRight = bottomRight;
         }
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         public string text = "";
         public VertexGradient colorGradient;

@@ -32,8 +32,7 @@ namespace Firewall.Tests
                 foreach (KeyValuePair<string, object> p in prefs)
                 {
                     if (p.Value is int i) PlayerPrefs.SetInt(p.Key, i);
-                    else if (p.Value is float f) PlayerPrefs.SetFloat(p.Key, f);
-                    else PlayerPrefs.SetString(p.Key, p.Value.ToString());
+                    else PlayerPrefs.SetFloat(p.Key, (float)p.Value);
                 }
                 PlayerPrefs.Save();
             }

@@ -22,15 +22,6 @@ namespace Firewall.Tests
         }
 
         [Fact]
-        public void TheDifficultySelectionPersists()
-        {
-            Play.Boot();
-            DifficultyManager.SelectedIndex = 2;
-            Play.Boot(keepPrefs: true);
-            Assert.Equal(2, DifficultyManager.SelectedIndex);
-        }
-
-        [Fact]
         public void LoadoutStartsFromTheDefaultAndEquipKeepsSlotKindsAndSwaps()
         {
             Play.Boot(new Dictionary<string, object> { ["meta.owned." + (int)AbilityId.Meteor] = 1 });

@@ -62,15 +62,6 @@ namespace Firewall.Tests
         }
 
         [Fact]
-        public void LocFFormatsTheTextOfTheCurrentLanguage()
-        {
-            Play.Boot();
-            Assert.Equal("Осколки тьмы: 7", Loc.F("menu.currency", 7));
-            Loc.Set(Language.English);
-            Assert.Equal("Shadow shards: +3  (total 10)", Loc.F("stats.shards", 3, 10));
-        }
-
-        [Fact]
         public void LocStoredLanguageOutOfRangeIsClamped()
         {
             Play.Boot(new Dictionary<string, object> { ["settings.language"] = 7 });

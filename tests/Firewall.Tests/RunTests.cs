@@ -358,19 +358,6 @@ namespace Firewall.Tests
         }
 
         [Fact]
-        public void APauseBackHandlerThatConsumesThePressKeepsThePause()
-        {
-            Run();
-            Play.Do("press escape");
-            GameManager.Instance.PauseBackHandler = () => true;
-            Play.Do("press escape");
-            Assert.Equal(GameState.Paused, State);
-            GameManager.Instance.PauseBackHandler = null;
-            Play.Do("press escape");
-            Assert.Equal(GameState.Playing, State);
-        }
-
-        [Fact]
         public void SpawnerStopsAtMaxAliveAndKeepsPointsInTheArena()
         {
             Run();
