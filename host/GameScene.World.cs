@@ -21,7 +21,7 @@ namespace Firewall.Host
             Add<BoxCollider>(stone).size = new Vector3(3f, 3f, 3f);
 
             var elevation = Add<Elevation>(Obj("Elevation"));
-            elevation.WalkableMask = new LayerMask { value = 1 << environment };
+            elevation.WalkableMask = ctx.Obstacles;
             elevation.Footprints.Add(rock);
 
             var foliage = Add<InstancedFoliage>(Obj("Foliage"));

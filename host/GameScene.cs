@@ -427,11 +427,12 @@ namespace Firewall.Host
             {
                 string n = (i + 1).ToString();
                 roots[i] = Ui("abilitySlot" + n, root);
-                Set(Add<AbilitySlotUI>(roots[i]), "index", i);
-                Set(roots[i].GetComponent<AbilitySlotUI>(), "tooltip", tooltip);
+                var slot = Add<AbilitySlotUI>(roots[i]);
+                Set(slot, "index", i);
+                Set(slot, "tooltip", tooltip);
                 Image glow = Image("abilityGlow" + n, roots[i].transform);
                 Add<CanvasGroup>(glow.gameObject);
-                Set(roots[i].GetComponent<AbilitySlotUI>(), "hoverGlow", glow.rectTransform);
+                Set(slot, "hoverGlow", glow.rectTransform);
                 if (i < 4)
                 {
                     icons[i] = Image("abilityIcon" + n, roots[i].transform);

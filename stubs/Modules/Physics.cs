@@ -41,7 +41,7 @@ namespace UnityEngine
         internal virtual void Shape(out Vector3 center, out Vector3 half) => center = half = Vector3.zero;
 
         /// <summary>Live, enabled colliders of active objects on the mask's layers (the scenes hold no triggers).</summary>
-        internal static List<Collider> Live(int mask, QueryTriggerInteraction triggers)
+        internal static List<Collider> Live(int mask)
         {
             All.RemoveAll(c => c == null);
             return All.FindAll(c => c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy
@@ -142,7 +142,7 @@ namespace UnityEngine
         public static bool CheckSphere(Vector3 position, float radius, int layerMask,
             QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
         {
-            foreach (Collider c in Collider.Live(layerMask, triggers))
+            foreach (Collider c in Collider.Live(layerMask))
             {
                 Bounds b = c.bounds;
                 if ((Closest(b, position) - position).sqrMagnitude <= radius * radius) return true;
@@ -156,7 +156,7 @@ namespace UnityEngine
             Vector3 d = end - start;
             float length = d.magnitude;
             if (length < 1e-5f) return CheckSphere(start, radius, layerMask, triggers);
-            foreach (Collider c in Collider.Live(layerMask, triggers))
+            foreach (Collider c in Collider.Live(layerMask))
                 if (Slab(c.bounds, radius, start, d / length, out float enter, out float exit, out _) && exit >= 0f && enter <= length)
                     return true;
             return false;
@@ -165,14 +165,14 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
             int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
         {
-            return Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, triggers, queriesHitBackfaces);
+            return Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queriesHitBackfaces);
         }
 
         /// <summary>Colliders the sphere overlaps at the start are not hit.</summary>
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance, int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
         {
-            return Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, triggers, false);
+            return Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, false);
         }
 
         /// <summary>All hits, unsorted; a collider overlapped at the start has distance 0 and normal -direction.</summary>
@@ -181,7 +181,7 @@ namespace UnityEngine
         {
             Vector3 d = direction.normalized;
             int n = 0;
-            foreach (Collider c in Collider.Live(layerMask, triggers))
+            foreach (Collider c in Collider.Live(layerMask))
             {
                 Bounds b = c.bounds;
                 if (n == results.Length || !Slab(b, radius, origin, d, out float enter, out float exit, out Vector3 normal)
@@ -194,12 +194,12 @@ namespace UnityEngine
         }
 
         private static bool Cast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance, int layerMask, QueryTriggerInteraction triggers, bool fromInside)
+            float maxDistance, int layerMask, bool fromInside)
         {
             hitInfo = default;
             Vector3 d = direction.normalized;
             float best = maxDistance;
-            foreach (Collider c in Collider.Live(layerMask, triggers))
+            foreach (Collider c in Collider.Live(layerMask))
             {
                 Bounds b = c.bounds;
                 if (!Slab(b, radius, origin, d, out float enter, out float exit, out Vector3 normal) || exit < 0f) continue;
