@@ -1285,10 +1285,10 @@ namespace Firewall.Player
 
             // Dash time scales with distance, so the speed stays constant. With a base of 20 m in
             // 0.32 s, a 10 m dash takes 0.16 s, with a minimum of 0.08 s.
-            float time = dash.duration * (actual / dash.distance); // сохраняем скорость рывка
+            float time = Mathf.Max(0.08f, dash.duration * (actual / dash.distance)); // сохраняем скорость рывка
             dashHit.Clear();
             dashPrevPos = transform.position;
-            controller.StartDash(dir, actual, Mathf.Max(0.08f, time));
+            controller.StartDash(dir, actual, time);
             // The extra 0.15 s of invulnerability covers the moment the dash ends.
             health.GrantInvulnerability(time + 0.15f);
 

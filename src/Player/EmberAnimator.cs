@@ -66,13 +66,18 @@ namespace Firewall.Player
         {
             if (health != null) health.OnDamaged += OnHit;
             if (experience != null) experience.OnLevelUp += OnLevelUp;
+            // A re-enable takes back what OnDisable removed; Start covers a manager not yet awake.
+            if (GameManager.Instance != null) GameManager.Instance.OnStateChanged += OnState;
         }
 
         void Start()
         {
-            // Subscribed in Start rather than OnEnable, presumably so the GameManager singleton
-            // exists by then; OnDisable still removes it.
-            if (GameManager.Instance != null) GameManager.Instance.OnStateChanged += OnState;
+            // Removed first, so a manager already awake at OnEnable keeps one subscription.
+            if (GameManager.Instance != null)
+            {
+                GameManager.Instance.OnStateChanged -= OnState;
+                GameManager.Instance.OnStateChanged += OnState;
+            }
         }
 
         void OnDisable()

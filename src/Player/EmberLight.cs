@@ -143,7 +143,12 @@ namespace Firewall.Player
         {
             if (OnBeforeDeath != null)
                 foreach (Func<bool> guard in OnBeforeDeath.GetInvocationList())
-                    if (guard()) return;          // смерть отменена
+                    if (guard())          // смерть отменена
+                    {
+                        // The cause that a lethal hit set no longer holds for a later death.
+                        if (GameManager.Instance != null) GameManager.Instance.Stats.DeathCause = DeathCause.None;
+                        return;
+                    }
             OnLightDepleted?.Invoke();
             GameManager gm = GameManager.Instance;
             if (gm == null) return;
