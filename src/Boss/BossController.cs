@@ -261,7 +261,7 @@ namespace Firewall.Boss
                 case Phase.Consumption:
                     // A distant player (over 14 units) gets the next dash or spin at half the
                     // interval. The dash and spin alternate strictly.
-                    if (specialTimer <= 0f || (DistToPlayer > 14f && specialTimer < specialInterval * 0.5f))
+                    if (specialTimer <= 0f || (DistToPlayer > 14f && specialTimer < specialInterval * Rate * 0.5f))
                     {
                         // The interval is reset as the special starts, so its length counts from
                         // the start, not the end.
