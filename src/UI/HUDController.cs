@@ -106,6 +106,9 @@ namespace Firewall.UI
             }
             BossController.OnBossSpawned += OnBossSpawned;
             if (emberHealth != null) emberHealth.OnDamaged += OnHurt;
+            // A re-enable takes back the boss and language subscriptions that OnDisable removed.
+            if (boss != null) boss.Health.OnHealthChanged += OnBossHealth;
+            Loc.OnChanged += RefreshSlots;
             if (mapEvents != null)
             {
                 mapEvents.OnChestSpawned     += OnChestSpawned;
@@ -156,8 +159,8 @@ namespace Firewall.UI
             }
             BossController.OnBossSpawned -= OnBossSpawned;
             if (emberHealth != null) emberHealth.OnDamaged -= OnHurt;
-            // The boss subscription is taken in OnBossSpawned, not OnEnable, so it is released
-            // here separately, and only for the last boss seen.
+            // The boss subscription is taken in OnBossSpawned, so it is released here
+            // separately, for the last boss seen.
             if (boss != null) boss.Health.OnHealthChanged -= OnBossHealth;
             Loc.OnChanged -= RefreshSlots;
             if (mapEvents != null)
@@ -178,9 +181,6 @@ namespace Firewall.UI
             }
             if (darknessText != null) darknessText.gameObject.SetActive(false);
             RefreshSlots();
-            // Subscribed in Start rather than OnEnable while OnDisable removes it, so a disable
-            // followed by a re-enable leaves slot names no longer following language changes.
-            Loc.OnChanged += RefreshSlots;
 
             // Events only report changes, so the current values are pulled once to fill the bars
             // before the first event arrives.
@@ -229,6 +229,7 @@ namespace Firewall.UI
 
         private void OnBossSpawned(BossController b)
         {
+            if (boss != null) boss.Health.OnHealthChanged -= OnBossHealth;
             boss = b;
             if (bossRoot != null) bossRoot.SetActive(true);
             if (bossName != null) bossName.text = b.DisplayName;

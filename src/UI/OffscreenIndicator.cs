@@ -30,6 +30,7 @@ namespace Firewall.UI
         private Camera cam;
         private RectTransform canvasRt;
         private int lastMeters = -1;
+        private bool lastEnglish;
 
         private void Awake()
         {
@@ -113,10 +114,12 @@ namespace Firewall.UI
                 // the shown metres.
                 var d = target.position - gm.Player.position; d.y = 0f;
                 int meters = Mathf.RoundToInt(d.magnitude);
-                // The text is rebuilt only when the rounded value changes, not on every frame.
-                if (meters != lastMeters)
+                // The text is rebuilt only when the rounded value or the language changes, not on
+                // every frame.
+                if (meters != lastMeters || Loc.IsEnglish != lastEnglish)
                 {
                     lastMeters = meters;
+                    lastEnglish = Loc.IsEnglish;
                     distanceText.SetText(Loc.IsEnglish ? "{0} m" : "{0} м", meters);
                 }
             }

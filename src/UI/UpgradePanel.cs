@@ -130,6 +130,12 @@ namespace Firewall.UI
             {
                 manager.OnOffersReady += Show;
             }
+
+            // A re-enable takes back what OnDisable removed; Start covers a manager not yet awake.
+            if (GameManager.Instance != null)
+            {
+                GameManager.Instance.OnStateChanged += OnState;
+            }
         }
 
         private void OnDisable()
@@ -146,13 +152,14 @@ namespace Firewall.UI
         }
 
         /// <summary>
-        /// Subscribed in Start, not OnEnable, so GameManager.Instance has had its own Awake;
-        /// OnDisable still unsubscribes.
+        /// Subscribed in Start too, so GameManager.Instance has had its own Awake; removed first,
+        /// so a manager already awake at OnEnable keeps one subscription.
         /// </summary>
         private void Start()
         {
             if (GameManager.Instance != null)
             {
+                GameManager.Instance.OnStateChanged -= OnState;
                 GameManager.Instance.OnStateChanged += OnState;
             }
         }
