@@ -241,8 +241,9 @@ namespace Firewall.Systems
                 if (distSqr <= radius * radius)
                 {
                     // Once magnetized, the pickup keeps homing even if the player moves out of
-                    // range.
+                    // range; the blink below stops, so it is shown again.
                     magnetized = true;
+                    SetVisible(true);
                 }
             }
 

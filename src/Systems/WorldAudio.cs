@@ -28,6 +28,9 @@ namespace Firewall.Systems
             if (waves != null) waves.OnBossWarning += OnBossWarning;
             TreasureChest.OnAnyOpened += OnChestOpened;
             Brazier.OnAnyLit += OnBrazierLit;
+            // A re-enable takes back what OnDisable removed; Start covers a manager not yet awake.
+            if (boss != null) boss.OnPhaseChanged += OnBossPhase;
+            if (GameManager.Instance != null) GameManager.Instance.OnStateChanged += OnState;
             if (mapEvents != null)
             {
                 mapEvents.OnChestSpawned += OnChestSpawned;
@@ -57,17 +60,21 @@ namespace Firewall.Systems
                 mapEvents.OnDarknessStarted -= OnDarknessStarted;
                 mapEvents.OnDarknessEnded -= OnDarknessEnded;
             }
-            // The boss subscription is made at spawn time rather than here, so it is released by
-            // hand when disabled.
+            // The boss subscription is made at spawn time, so it is released by hand when
+            // disabled and taken back on enable.
             if (boss != null) boss.OnPhaseChanged -= OnBossPhase;
             if (GameManager.Instance != null) GameManager.Instance.OnStateChanged -= OnState;
         }
 
         private void Start()
         {
-            // Subscribed in Start rather than OnEnable, so the manager's Instance is more likely
-            // set up; re-enabling the object does not subscribe again.
-            if (GameManager.Instance != null) GameManager.Instance.OnStateChanged += OnState;
+            // Subscribed in Start too, so the manager's Instance is more likely set up; removed
+            // first, so a manager already awake at OnEnable keeps one subscription.
+            if (GameManager.Instance != null)
+            {
+                GameManager.Instance.OnStateChanged -= OnState;
+                GameManager.Instance.OnStateChanged += OnState;
+            }
         }
 
         private void OnEnemyDamaged(EnemyHealth h, float amount)
@@ -93,6 +100,7 @@ namespace Firewall.Systems
 
         private void OnBossSpawned(BossController b)
         {
+            if (boss != null) boss.OnPhaseChanged -= OnBossPhase;
             boss = b;
             // Keeps the boss reference so the phase handler can be removed on defeat or disable.
             b.OnPhaseChanged += OnBossPhase;
