@@ -772,7 +772,9 @@ namespace Firewall.Boss
 
         private void HandleDeath()
         {
-            if (dying) return;
+            // Damage left on the boss (a burn, a bolt in flight) may kill it after Ember faded:
+            // the run stays lost.
+            if (dying || GameManager.Instance.CurrentState == GameState.GameOver) return;
             dying = true;
             // Stops every attack and VoidDrain too; VoidDrain also checks dying on its own in case
             // it is still mid-frame.

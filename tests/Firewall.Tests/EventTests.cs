@@ -174,6 +174,20 @@ namespace Firewall.Tests
             Assert.Contains($"currencyText: Shadow shards: {MetaProgress.Currency}", Play.Screen());
             Play.Do("click startButton", "click difficultyButton");
             Assert.Contains("Flame</color>", Play.Screen());
+
+            // Ember fades, then damage still on the boss (a burn) kills it: the run stays lost.
+            Play.Do("click startButton");
+            wave = Play.Find<WaveManager>().Data;
+            wave.bossWarningTime = wave.bossSpawnTime = Now + 0.5f;
+            var boss = Play.Find<BossController>();
+            GameManager.Instance.PlayerHealth.GrantInvulnerability(100f);
+            Assert.True(Until(() => boss.gameObject.activeSelf && !boss.Health.Invulnerable, 5f));
+            GameManager.Instance.PlayerLight.Spend(GameManager.Instance.PlayerLight.Max);
+            boss.Health.TakeDamage(boss.Health.CurrentHealth, GameManager.Instance.Player.gameObject);
+            Play.Do("wait 6");
+            Assert.Equal(GameState.GameOver, GameManager.Instance.CurrentState);
+            Assert.DoesNotContain("continueButtonLabel", Play.Screen());
+            Assert.Equal(1, DifficultyManager.UnlockedIndex);
         }
 
         [Fact]
