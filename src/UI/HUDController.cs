@@ -429,9 +429,9 @@ namespace Firewall.UI
             SetActive(4, abilities.NovaUnlocked);
             SetCooldown(4, abilities.NovaCooldown01);
             SetActive(5, abilities.ShieldUnlocked);
-            // With a charge ready the overlay is empty. Otherwise the shield value is inverted
-            // before it is used as a fill, unlike the other cooldowns.
-            SetCooldown(5, abilities.ShieldCharges > 0 ? 0f : 1f - abilities.ShieldCooldown01);
+            // With a charge ready the overlay is empty. Otherwise it shows the recharge left, as
+            // the other cooldowns do.
+            SetCooldown(5, abilities.ShieldCharges > 0 ? 0f : abilities.ShieldCooldown01);
         }
 
         private void SetCooldown(int i, float v)

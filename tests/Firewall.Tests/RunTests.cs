@@ -208,6 +208,15 @@ namespace Firewall.Tests
             Assert.Contains(AbilityId.Ignite, procs);
             Assert.True(crits > 0);
             Assert.Equal(1 << 5 | 1 << 6, used);
+
+            // A broken shield's slot shows the recharge left, as the other slots do.
+            Fight(30f, () => abilities.ShieldCharges == abilities.ShieldMaxCharges);
+            for (int i = 0; i < 10 && abilities.ShieldCharges > 0; i++)
+            {
+                Play.Find<EmberHealth>().TakeDamage(1f, null);
+                Fight(0.5f);
+            }
+            Assert.True(Fill("abilityCooldown6") > 0.7f);
         }
 
         private static IEnumerable<UpgradeData> Pool(UpgradeManager manager) =>
