@@ -37,18 +37,17 @@ namespace Firewall.Systems
         }
 
         /// <summary>
-        /// A point at radius around center on the ground plane; a few angles are tried for one
-        /// inside the arena, else the last is clamped to it.
+        /// A point at radius around center on the ground plane; an axis that leaves the arena is
+        /// mirrored about center, so the point keeps its distance instead of landing by a player
+        /// at the wall.
         /// </summary>
         public Vector3 GetSpawnPoint(Vector3 center, float radius)
         {
-            Vector3 p = center;
-            for (int i = 0; i < 8; i++)
-            {
-                float a = Random.Range(0f, Mathf.PI * 2f);
-                p = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius;
-                if (ClampToArena(p) == p) break;
-            }
+            float a = Random.Range(0f, Mathf.PI * 2f);
+            Vector3 p = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius;
+            Vector3 inside = ClampToArena(p);
+            if (inside.x != p.x) p.x = 2f * center.x - p.x;
+            if (inside.z != p.z) p.z = 2f * center.z - p.z;
             return ClampToArena(p);
         }
 

@@ -381,8 +381,13 @@ namespace Firewall.Tests
             // Kills made room, and the waves filled it again up to the cap.
             Assert.True(EnemyRegistry.Count + GameManager.Instance.Stats.Kills > alive);
             Vector2 half = GameManager.Instance.ArenaHalfSize;
-            Vector3 p = spawner.GetSpawnPoint(new Vector3(half.x, 0f, -half.y), 30f);
-            Assert.True(Mathf.Abs(p.x) <= half.x && Mathf.Abs(p.z) <= half.y);
+            // From the corner too, the point keeps its distance from the player.
+            for (int i = 0; i < 20; i++)
+            {
+                Vector3 p = spawner.GetSpawnPoint(new Vector3(half.x, 0f, -half.y), 30f);
+                Assert.True(Mathf.Abs(p.x) <= half.x && Mathf.Abs(p.z) <= half.y);
+                Assert.Equal(30f, Vector3.Distance(p, new Vector3(half.x, 0f, -half.y)), 2);
+            }
         }
 
         [Fact]
