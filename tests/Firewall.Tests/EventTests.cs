@@ -126,17 +126,24 @@ namespace Firewall.Tests
             Assert.Matches(@"bossFill: fill 0\.[0-3]\d", Play.Screen());
         }
 
-        /// <summary>
-        /// Calls the boss at once and, once its entrance is over, deals it a killing hit; waits for the victory
-        /// screen. `atDeath` runs when the boss dies. (The fight itself is the test above.)
-        /// </summary>
-        private static void WinRun(System.Action atDeath = null)
+        /// <summary>Calls the boss at once, Ember shielded from its hits, and waits until its entrance is over.</summary>
+        private static BossController CallBoss()
         {
             WaveData wave = Play.Find<WaveManager>().Data;
             wave.bossWarningTime = wave.bossSpawnTime = Now + 0.5f;
             var boss = Play.Find<BossController>();
             GameManager.Instance.PlayerHealth.GrantInvulnerability(100f);
             Assert.True(Until(() => boss.gameObject.activeSelf && !boss.Health.Invulnerable, 5f));
+            return boss;
+        }
+
+        /// <summary>
+        /// Calls the boss and deals it a killing hit; waits for the victory screen. `atDeath` runs when the boss
+        /// dies. (The fight itself is the test above.)
+        /// </summary>
+        private static void WinRun(System.Action atDeath = null)
+        {
+            var boss = CallBoss();
             boss.Health.TakeDamage(boss.Health.CurrentHealth, GameManager.Instance.Player.gameObject);
             Assert.True(GameManager.Instance.RunFinishing);
             atDeath?.Invoke();
@@ -177,11 +184,7 @@ namespace Firewall.Tests
 
             // Ember fades, then damage still on the boss (a burn) kills it: the run stays lost.
             Play.Do("click startButton");
-            wave = Play.Find<WaveManager>().Data;
-            wave.bossWarningTime = wave.bossSpawnTime = Now + 0.5f;
-            var boss = Play.Find<BossController>();
-            GameManager.Instance.PlayerHealth.GrantInvulnerability(100f);
-            Assert.True(Until(() => boss.gameObject.activeSelf && !boss.Health.Invulnerable, 5f));
+            var boss = CallBoss();
             GameManager.Instance.PlayerLight.Spend(GameManager.Instance.PlayerLight.Max);
             boss.Health.TakeDamage(boss.Health.CurrentHealth, GameManager.Instance.Player.gameObject);
             Play.Do("wait 6");
