@@ -10,8 +10,8 @@ using Firewall.Systems;
 namespace Firewall.Player
 {
     /// <summary>
-    /// Способности света: покупные активные 1 и 2, две боевые (Sprint 3) и
-    /// четыре entitlement-способности магазина (Sprint 4).
+    /// Способности света: покупные активные 1 и 2, две боевые и
+    /// четыре entitlement-способности магазина.
     /// </summary>
     public class EmberAbilities : MonoBehaviour
     {
@@ -1010,7 +1010,7 @@ namespace Firewall.Player
             }
         }
 
-        /// <summary>1 — покупная активная (шаг 1), 2 — боевая (шаг 2), 3-6 — entitlement-способности.</summary>
+        /// <summary>1 — покупная активная, 2 — боевая, 3-6 — entitlement-способности.</summary>
         public event Action<int> OnAbilityUsed;
 
         /// <summary>Изменился набор или параметры способностей.</summary>
