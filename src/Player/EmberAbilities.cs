@@ -457,7 +457,6 @@ namespace Firewall.Player
 
         private bool CastChain()
         {
-            var list = EnemyRegistry.ActiveEnemies;
             Vector3 origin = transform.position;
             EnemyController prev = Nearest(origin, chainCfg.range, null);
             if (prev == null) return false;
