@@ -100,7 +100,7 @@ namespace Firewall.Player
             float dt = Time.deltaTime;
             // Level-up, victory, death and blinking run on unscaled time, so they keep animating
             // while gameplay time is paused or slowed.
-            float now = Time.unscaledDeltaTime;
+            float udt = Time.unscaledDeltaTime;
 
             t += dt;
 
@@ -132,11 +132,11 @@ namespace Firewall.Player
             float levelBoost = 0f, levelSpin = 0f;
             // The arc 4p(1-p)·0.6 peaks at 0.6 when p = 0.5, halfway through the 0.6 s jump, while
             // the body spins once; a levelTimer of -1 means idle.
-            if (levelTimer >= 0f) { levelTimer += now; float p = Mathf.Clamp01(levelTimer / 0.6f); levelBoost = 4f * p * (1f - p) * 0.6f; levelSpin = Mathf.SmoothStep(0f, 360f, p); if (p >= 1f) levelTimer = -1f; }
+            if (levelTimer >= 0f) { levelTimer += udt; float p = Mathf.Clamp01(levelTimer / 0.6f); levelBoost = 4f * p * (1f - p) * 0.6f; levelSpin = Mathf.SmoothStep(0f, 360f, p); if (p >= 1f) levelTimer = -1f; }
             // Victory — скачки.
-            if (victory) { victoryT += now; float p = Mathf.Repeat(victoryT, 0.7f) / 0.7f; levelBoost = Mathf.Max(levelBoost, 4f * p * (1f - p) * 0.5f); levelSpin = Mathf.Sin(victoryT * 3f) * 20f; }
+            if (victory) { victoryT += udt; float p = Mathf.Repeat(victoryT, 0.7f) / 0.7f; levelBoost = Mathf.Max(levelBoost, 4f * p * (1f - p) * 0.5f); levelSpin = Mathf.Sin(victoryT * 3f) * 20f; }
             // Смерть — съёживается.
-            if (dead && !victory) deathK = Mathf.MoveTowards(deathK, 1f, now * 1.2f);
+            if (dead && !victory) deathK = Mathf.MoveTowards(deathK, 1f, udt * 1.2f);
 
             // «Дыхание» поверх устойчивой формы.
             float verticalBoost = levelBoost > 0f ? 1f + levelBoost * 0.15f : 1f;
@@ -148,9 +148,9 @@ namespace Firewall.Player
             anim.localRotation = baseRot * Quaternion.Euler(tilt, levelSpin, sway);
 
             // Ручки машут в такт дыханию, хвосты пламени — по шуму.
-            float tongueSwing = Mathf.Sin(t * breathSpeed * Mathf.PI * 2f) * Mathf.Lerp(8f, 35f, speed01);
-            if (armL != null) armL.localRotation = armLRot * Quaternion.Euler(tongueSwing, 0f, victory ? -60f : 0f);
-            if (armR != null) armR.localRotation = armRRot * Quaternion.Euler(-tongueSwing, 0f, victory ? 60f : 0f);
+            float armSwing = Mathf.Sin(t * breathSpeed * Mathf.PI * 2f) * Mathf.Lerp(8f, 35f, speed01);
+            if (armL != null) armL.localRotation = armLRot * Quaternion.Euler(armSwing, 0f, victory ? -60f : 0f);
+            if (armR != null) armR.localRotation = armRRot * Quaternion.Euler(-armSwing, 0f, victory ? 60f : 0f);
             for (int i = 0; i < tongueRot.Length; i++)
             {
                 float pX = (Mathf.PerlinNoise(i * 3.1f, t * 2.2f) - 0.5f) * 30f;
@@ -161,12 +161,12 @@ namespace Firewall.Player
             }
 
             // Моргание раз в несколько секунд, случайно.
-            blinkTimer -= now;
+            blinkTimer -= udt;
             if (blinkTimer <= 0f)
             {
                 // A blink lasts 0.14 s; sin(πk) closes the eyes to 10% height at mid-blink and
                 // opens them again.
-                blinkK += now / 0.14f;
+                blinkK += udt / 0.14f;
                 if (blinkK >= 1f) { blinkK = 0f; blinkTimer = UnityEngine.Random.Range(2.5f, 6f); }
             }
             float blinkScale = blinkK > 0f ? Mathf.Lerp(1f, 0.1f, Mathf.Sin(blinkK * Mathf.PI)) : 1f;

@@ -49,9 +49,9 @@ namespace Firewall.Player
                         return;
                     }
 
-            float defense = stats != null ? stats.DamageTakenMultiplier : 1f;
+            float damageTaken = stats != null ? stats.DamageTakenMultiplier : 1f;
             // Урон не убивает напрямую: мгновенная смерть — только через истощение света
-            float incoming = Mathf.Min(amount * defense, emberLight.Current);
+            float incoming = Mathf.Min(amount * damageTaken, emberLight.Current);
             invulnerableUntil = Time.time + invulnerabilityTime;
 
             // Damage is recorded as the cause when this hit takes the rest of the light. Spend

@@ -236,7 +236,7 @@ namespace Firewall.Player
 
             // Curves are sampled only in 0..1, even though SmoothDamp can overshoot past the
             // target.
-            float idle = Mathf.Clamp01(shownNorm);
+            float lightLevel = Mathf.Clamp01(shownNorm);
 
             // Победа: пламя разгорается в последний раз. Поверх обычной кривой, без насыщения (HDR).
             float victoryBoost = 1f + victoryK * 0.6f;
@@ -244,8 +244,8 @@ namespace Firewall.Player
             float t = Time.time;
 
             // Мерцание
-            float freq = profile.flickerFrequencyByLight.Evaluate(idle);
-            float amp = profile.flickerAmplitudeByLight.Evaluate(idle);
+            float freq = profile.flickerFrequencyByLight.Evaluate(lightLevel);
+            float amp = profile.flickerAmplitudeByLight.Evaluate(lightLevel);
             float noise = Mathf.PerlinNoise(noiseSeed, t * freq);
             // Perlin noise in 0..1 is mapped to 1 ± amp; with amp 0.3 the multiplier ranges over
             // 0.7..1.3.
@@ -294,7 +294,7 @@ namespace Firewall.Player
             // Размер тела (всегда дочерний Visual — корень коллайдера/героя не трогается)
             if (flame != null)
             {
-                float scale = profile.scaleByLight.Evaluate(idle)
+                float scale = profile.scaleByLight.Evaluate(lightLevel)
                               * (1f + (multiplier - 1f) * 0.35f)
                               * (1f + flash * profile.restoreFlashScale);
 
@@ -322,12 +322,12 @@ namespace Firewall.Player
             }
 
             // Цвет и яркость
-            float emissionMul = profile.emissionByLight.Evaluate(idle) * multiplier * dim
+            float emissionMul = profile.emissionByLight.Evaluate(lightLevel) * multiplier * dim
                                 * (1f + flash * (profile.restoreFlashEmission - 1f))
                                 * (1f + attack * (profile.attackEmission - 1f));
             // In victory the emission can exceed 1 without clamping, which relies on HDR.
             emissionMul *= 1f + victoryK * 1.5f;
-            Color color = Color.Lerp(profile.colorByLight.Evaluate(idle), new Color(1f, 0.85f, 0.5f), victoryK);
+            Color color = Color.Lerp(profile.colorByLight.Evaluate(lightLevel), new Color(1f, 0.85f, 0.5f), victoryK);
 
             if (bodyRenderer != null)
             {
@@ -364,7 +364,7 @@ namespace Firewall.Player
                 shownMaxK = dt > 0f ? Mathf.Lerp(shownMaxK, maxK, 1f - Mathf.Exp(-3f * dt)) : maxK;
 
                 pointLight.intensity = baseLightIntensity
-                                       * profile.lightIntensityByLight.Evaluate(idle)
+                                       * profile.lightIntensityByLight.Evaluate(lightLevel)
                                        * multiplier * dim
                                        * Mathf.Pow(shownMaxK, profile.maxBonusIntensityPower)
                                        * (1f + flash * (profile.restoreFlashLight - 1f));
@@ -372,7 +372,7 @@ namespace Firewall.Player
                 pointLight.intensity *= 1f + victoryK * 2f;
 
                 pointLight.range = baseLightRange
-                                   * profile.lightRangeByLight.Evaluate(idle)
+                                   * profile.lightRangeByLight.Evaluate(lightLevel)
                                    * shownMaxK
                                    * (1f + flash * 0.15f)
                                    * (1f + victoryK * 1.5f);
@@ -396,7 +396,7 @@ namespace Firewall.Player
             {
                 var emission = sparks.emission;
                 // Because of the dim factor, hits and failed attacks also cut the spark rate.
-                emission.rateOverTime = baseParticleRate * profile.particleRateByLight.Evaluate(idle) * dim;
+                emission.rateOverTime = baseParticleRate * profile.particleRateByLight.Evaluate(lightLevel) * dim;
             }
         }
     }

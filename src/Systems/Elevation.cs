@@ -116,14 +116,14 @@ namespace Firewall.Systems
             var e = Instance;
             if (e == null || e.walkableMask.value == 0) return false;
             // поверхности смотрят нормалями вверх — луч снизу должен попадать в обратные грани
-            bool nf = Physics.queriesHitBackfaces;
+            bool hitBackfaces = Physics.queriesHitBackfaces;
             Physics.queriesHitBackfaces = true;
             // Starting 0.3 m up skips the surface the point stands on; a hit must still be over 1
             // m above to count.
             bool above = Physics.Raycast(p + Vector3.up * 0.3f, Vector3.up, out var h, 30f,
                                          e.walkableMask, QueryTriggerInteraction.Ignore)
                          && h.point.y > p.y + 1f;
-            Physics.queriesHitBackfaces = nf;
+            Physics.queriesHitBackfaces = hitBackfaces;
             return above;
         }
 

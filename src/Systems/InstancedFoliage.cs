@@ -122,7 +122,7 @@ namespace Firewall.Systems
             // but only if the layer list, densities and arena size stay the same, because each
             // value drawn shifts all later ones.
             var rng = new System.Random(seed);
-            var tmp = new List<Matrix4x4>(2048);
+            var layerMatrices = new List<Matrix4x4>(2048);
 
             for (int gx = 0; gx < gridSize; gx++)
             for (int gz = 0; gz < gridSize; gz++)
@@ -134,7 +134,7 @@ namespace Firewall.Systems
 
                 foreach (var layer in layers)
                 {
-                    tmp.Clear();
+                    layerMatrices.Clear();
                     // Density 0.5 on a 16 m chunk gives round(0.5 × 256) = 128 attempts before
                     // rejection.
                     int count = Mathf.RoundToInt(layer.density * chunkSize * chunkSize);
@@ -160,11 +160,11 @@ namespace Firewall.Systems
                         var m = Matrix4x4.TRS(pos, Quaternion.Euler(0f, yaw, 0f), Vector3.one * s);
                         // The mesh offset is applied first, in model space, before scale, yaw and
                         // position.
-                        tmp.Add(m * layer.meshOffset);
+                        layerMatrices.Add(m * layer.meshOffset);
                     }
                     // One array per layer in layer order; Update relies on index li matching
                     // between layers and perLayer.
-                    chunk.perLayer.Add(tmp.ToArray());
+                    chunk.perLayer.Add(layerMatrices.ToArray());
                 }
                 chunks.Add(chunk);
             }
