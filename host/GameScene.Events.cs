@@ -11,7 +11,7 @@ using static Firewall.Host.SceneKit;
 
 namespace Firewall.Host
 {
-    /// <summary>The second part of the "Game" scene: chests, darkness and braziers, the boss, sound and music.</summary>
+    /// <summary>The events of the "Game" scene: chests, darkness and braziers, the boss, sound and music.</summary>
     public static partial class GameScene
     {
         static partial void BuildEvents(GameSceneContext ctx)

@@ -14,19 +14,19 @@ namespace Firewall.Host
 
             // A rock 3 m square, too tall to step onto (Elevation's stepUp is 1.2 m), away from the centre and
             // the braziers' diagonals; its footprint circle touches its sides.
-            var rock = new Vector4(-0.4f * h, 0f, 1.5f);
-            GameObject stone = Obj("Rock");
-            stone.layer = environment;
-            stone.transform.position = new Vector3(rock.x, 1.5f, rock.y);
-            Add<BoxCollider>(stone).size = new Vector3(3f, 3f, 3f);
+            var footprint = new Vector4(-0.4f * h, 0f, 1.5f);
+            GameObject rock = Obj("Rock");
+            rock.layer = environment;
+            rock.transform.position = new Vector3(footprint.x, 1.5f, footprint.y);
+            Add<BoxCollider>(rock).size = new Vector3(3f, 3f, 3f);
 
             var elevation = Add<Elevation>(Obj("Elevation"));
             elevation.WalkableMask = ctx.Obstacles;
-            elevation.Footprints.Add(rock);
+            elevation.Footprints.Add(footprint);
 
             var foliage = Add<InstancedFoliage>(Obj("Foliage"));
             Set(foliage, "arenaHalfSize", h);
-            foliage.Exclusions.Add(rock);
+            foliage.Exclusions.Add(footprint);
             foliage.Layers.Add(new InstancedFoliage.Layer
             {
                 name = "Grass",

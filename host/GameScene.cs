@@ -15,7 +15,7 @@ using static Firewall.Host.SceneKit;
 
 namespace Firewall.Host
 {
-    /// <summary>What the core of the game scene hands to the events part (GameScene.Events.cs).</summary>
+    /// <summary>What the core of the game scene hands to its events and world parts (GameScene.Events.cs, GameScene.World.cs).</summary>
     internal sealed class GameSceneContext
     {
         public Transform Canvas;
